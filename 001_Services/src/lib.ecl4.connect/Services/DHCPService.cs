@@ -1,0 +1,418 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using lib.ecl4.connect.Delegates;
+using lib.ecl4.connect.Enums;
+using lib.ecl4.connect.Helpers;
+using lib.ecl4.connect.Models;
+using lib.ecl4.connect.Interfaces;
+using Microsoft.Extensions.Logging;
+
+namespace lib.ecl4.connect.Services
+{
+    internal class DHCPService : IInitilize<DHCPService>, INetObserver<DHCPService, IDhcpPool>, IDisposable
+    {
+        public static readonly string DHCP_NAME = "ECL4 control dhcp";
+        public static readonly IPAddress SEND_BR = IPAddress.Parse("255.255.255.255");
+        private List<NADhcp> _obcervers;
+        private INetControl _ncs = null;
+        private ILogger _logger;
+        const int LISTEN_PORT = 67;
+        const int SEND_PORT = 68;
+        public event AnnouncedEventHandler Announced;
+        public event RequestEventHandler Request;
+        public event AssignedEventHandler Assigned;
+        private IPEndPoint GetListenEP(NetworkAddress na)
+        {
+            return new IPEndPoint(na.Address, LISTEN_PORT);
+        }
+        private IPEndPoint sendEP { get; } = new IPEndPoint(SEND_BR, SEND_PORT);
+
+        public DHCPService()
+        {
+        }
+        public void Dispose()
+        {
+            if (_obcervers != null)
+                foreach (var o in _obcervers)
+                    o.Dispose();
+            _obcervers = null;
+            _logger = null;
+        }
+        ~DHCPService()
+        {
+            Dispose();
+        }
+        public DHCPService Initilize(ILoggerFactory lf)
+        {
+            _logger = lf.CreateLogger(GetType());
+            _obcervers = new List<NADhcp>();
+            Announced += AnnouncedControl;
+            Request += RequestControl;
+            return this;
+        }
+
+        public DHCPService AddObserver(NetworkAddress na, IDhcpPool pool)
+        {
+            lock (this)
+            {
+                if (!_obcervers.Any(o => o.Address == na.Address))
+                    _obcervers.Add(new NADhcp { DhcpPool = pool }.Clone(na));
+                Update(na);
+            }
+            return this;
+        }
+        public DHCPService RemoveObserver(NetworkAddress na)
+        {
+            _obcervers.RemoveAll(n => n.Address == na.Address);
+            return this;
+        }
+        public DHCPService SetNetControlService(INetControl nc)
+        {
+            _ncs = nc;
+            nc.UpIPAdress += (na) => Update(na);
+            nc.DownIPAdress += (na) => Update(na);
+            return this;
+        }
+        public void Update(NetworkAddress na)
+        {
+            var n = _obcervers.Where(w => w.Address == na.Address).FirstOrDefault();
+            if (n == null) return;
+            Update(n, na);
+        }
+        private void Update(NADhcp n, NetworkAddress na)
+        {
+            if (n.IsUp == na.IsUp) return;
+            n.IsUp = na.IsUp;
+            if (na.IsUp)
+                StartDHCPServer(n);
+            else
+                StopDHCPServer(n);
+        }
+
+        public void StartDHCPServer(NADhcp na)
+        {
+            try
+            {
+                StopDHCPServer(na);
+                na.UDP = ECL4Factory.Instance.GetUDPService(GetListenEP(na), (DData, RIpEndPoint) => OnDataRecieved(na, DData));
+            }
+            catch (Exception ex)
+            {
+                _logger.LogInformation(ex.Message);
+            }
+        }
+        private void StopDHCPServer(NADhcp n)
+        {
+            if (n.UDP == null) return;
+            n.UDP.Dispose();
+            n.UDP = null;
+        }
+        private void AnnouncedControl(NetworkAddress na, DhcpModel d_DHCP, string MacId)
+        {
+            string reqIP = GetIPAdd(na, MacId);
+            d_DHCP.dData.IPAddr = reqIP;
+            d_DHCP.dData.SubMask = na.Mask.ToString();
+            d_DHCP.dData.LeaseTime = 5;
+            d_DHCP.dData.ServerName = DHCP_NAME;
+            d_DHCP.dData.MyIP = na.Address.ToString();
+            d_DHCP.dData.RouterIP = "0.0.0.0";
+            d_DHCP.dData.LogServerIP = "0.0.0.0";
+            d_DHCP.dData.DomainIP = "0.0.0.0";
+            SendDHCPMessage(na, DHCPMsgType.DHCPOFFER, d_DHCP);
+            _logger.LogInformation("IP requested for Mac: " + MacId);
+        }
+        private string GetIPAdd(NetworkAddress na, string MacId)
+        {
+            var nadhcp = na as NADhcp;
+            if (nadhcp == null) return null;
+            var ip = nadhcp.KnownList.Where(kv => kv.MacId == MacId).Select(s=>s.Address).FirstOrDefault();
+            if (ip != null)
+                return ip.ToString();
+            ip = nadhcp.DhcpPool.GetNextIP();
+            if (ip == null)
+                throw new Exception("dhcp pool overflow");
+            nadhcp.KnownList.Add(new KnownDevice{MacId = MacId, Address = ip});
+            return ip.ToString();
+        }
+
+
+        private void RequestControl(NetworkAddress na, DhcpModel d_DHCP, string MacId)
+        {
+            string reqIP = GetIPAdd(na, MacId);
+            d_DHCP.dData.IPAddr = reqIP;
+            d_DHCP.dData.SubMask = na.Mask.ToString();
+            d_DHCP.dData.LeaseTime = 2000;
+            d_DHCP.dData.ServerName = DHCP_NAME;
+            d_DHCP.dData.MyIP = na.Address.ToString();
+            d_DHCP.dData.RouterIP = "0.0.0.0";
+            d_DHCP.dData.LogServerIP = "0.0.0.0";
+            d_DHCP.dData.DomainIP = "0.0.0.0";
+            SendDHCPMessage(na, DHCPMsgType.DHCPACK, d_DHCP);
+            _logger.LogInformation("IP " + d_DHCP.dData.IPAddr + " Assigned to Mac: " + MacId);
+            Assigned(na, reqIP, MacId);
+        }
+        private byte[] GetOptionData(DHCPOptionEnum DHCPTyp, DhcpModel cdDHCPs)
+        {
+            int optionStart = 0;
+            byte optionLen = 0;
+            byte[] optData;
+            try
+            {
+                optionStart = (int)DHCPTyp;
+                for (int optCount = 0; optCount < cdDHCPs.dStruct.D_options.Length; optCount++)
+                {
+                    if (cdDHCPs.dStruct.D_options[optCount] == optionStart)
+                    {
+                        optionLen = cdDHCPs.dStruct.D_options[optCount + 1];
+                        optData = new byte[optionLen];
+                        Array.Copy(cdDHCPs.dStruct.D_options, optCount + 2, optData, 0, optionLen);
+                        return optData;
+                    }
+                    optionLen = cdDHCPs.dStruct.D_options[optCount + 1];
+                    optCount += optionLen + 1;
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogInformation(ex.Message);
+            }
+            finally
+            {
+                optData = null;
+            }
+            return null;
+        }
+        public DHCPMsgType GetMsgType(DhcpModel cdDHCPs)
+        {
+            try
+            {
+                byte[] OP = GetOptionData(DHCPOptionEnum.DHCPMessageTYPE, cdDHCPs);
+                if (OP != null)
+                    return (DHCPMsgType)OP[0];
+            }
+            catch (Exception ex)
+            {
+                _logger.LogInformation(ex.Message);
+            }
+            return (DHCPMsgType)0;
+        }
+
+        public void OnDataRecieved(NADhcp na, byte[] DData)
+        {
+            try
+            {
+                DhcpModel d_DHCP = new DhcpModel().Read(DData);
+                DHCPMsgType MsgTYPE = GetMsgType(d_DHCP);
+                string MacId = d_DHCP.dStruct.D_chaddr.ByteToString(d_DHCP.dStruct.D_hlen);
+
+                switch (MsgTYPE)
+                {
+                    case lib.ecl4.connect.Enums.DHCPMsgType.DHCPDISCOVER:
+                        Announced(na, d_DHCP, MacId);
+                        break;
+                    case lib.ecl4.connect.Enums.DHCPMsgType.DHCPREQUEST:
+                        Request(na, d_DHCP, MacId);
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                _logger.LogInformation(ex.Message);
+            }
+        }
+        public void SendDHCPMessage(NetworkAddress na, DHCPMsgType msgType, DhcpModel ddHcpS)
+        {
+            var nadhcp = na as NADhcp;
+            var udp = nadhcp != null ? nadhcp.UDP :
+                _obcervers
+                    .Where(w => w.Address == na.Address)
+                    .Select(s => s.UDP)
+                    .FirstOrDefault();
+            if (udp == null) return;
+            try
+            {
+                ddHcpS.dStruct.D_op = 0x02;
+                //Send to broadcast
+                byte[] OptPSubnetMask = IPAddress.Parse(ddHcpS.dData.SubMask).GetAddressBytes();
+                ddHcpS.dStruct.D_yiaddr = IPAddress.Parse(ddHcpS.dData.IPAddr).GetAddressBytes();
+                byte[] OptName = System.Text.Encoding.ASCII.GetBytes(ddHcpS.dData.ServerName);
+                CreateOptionStruct(ref ddHcpS, msgType);
+                byte[] sendDataDHCP = BuildDataStructure(ddHcpS.dStruct);
+                udp?.SendData(sendEP, sendDataDHCP);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogInformation(ex.Message);
+            }
+        }
+        private void CreateOptionStruct(ref DhcpModel ddHcps, DHCPMsgType OptionReplyMsg)
+        {
+            byte[] optParamReqList;
+            byte[] tData;
+            byte[] optionData;
+            try
+            {
+                optParamReqList = GetOptionData(DHCPOptionEnum.ParameterRequestList, ddHcps);
+                ddHcps.dStruct.D_options = null;
+
+                //Add the Option Elements from the Parameter Request List
+                //Options are added for the request
+                CreateOptionElement(DHCPOptionEnum.DHCPMessageTYPE, new byte[] { (byte)OptionReplyMsg }, ref ddHcps.dStruct.D_options);
+                byte[] localIP = IPAddress.Parse(ddHcps.dData.MyIP).GetAddressBytes();
+                CreateOptionElement(DHCPOptionEnum.ServerIdentifier, localIP, ref ddHcps.dStruct.D_options);
+                //check the other option requested
+                foreach (byte option in optParamReqList)
+                {
+
+                    tData = null;
+                    switch ((DHCPOptionEnum)option)
+                    {
+                        case DHCPOptionEnum.SubnetMask:
+                            tData = IPAddress.Parse(ddHcps.dData.SubMask).GetAddressBytes();
+                            break;
+
+                        case DHCPOptionEnum.Router:
+                            tData = IPAddress.Parse(ddHcps.dData.RouterIP).GetAddressBytes();
+                            break;
+
+                        case DHCPOptionEnum.DomainNameServer:
+                            tData = IPAddress.Parse(ddHcps.dData.DomainIP).GetAddressBytes();
+                            break;
+
+                        case DHCPOptionEnum.DomainName:
+                            tData = System.Text.Encoding.ASCII.GetBytes(ddHcps.dData.ServerName);
+                            break;
+
+                        case DHCPOptionEnum.ServerIdentifier:
+                            tData = IPAddress.Parse(ddHcps.dData.MyIP).GetAddressBytes();
+                            break;
+
+                        case DHCPOptionEnum.LogServer:
+                            tData = System.Text.Encoding.ASCII.GetBytes(ddHcps.dData.LogServerIP);
+                            break;
+                        case DHCPOptionEnum.NetBIOSoverTCPIPNameServer:
+                            break;
+                    }
+
+                    if (tData != null)
+                        CreateOptionElement((DHCPOptionEnum)option, tData, ref ddHcps.dStruct.D_options);
+                }
+
+                //Options for the Lease Server configuration
+                optionData = new byte[4];
+                optionData[3] = (byte)(ddHcps.dData.LeaseTime);
+                optionData[2] = (byte)(ddHcps.dData.LeaseTime >> 8);
+                optionData[1] = (byte)(ddHcps.dData.LeaseTime >> 16);
+                optionData[0] = (byte)(ddHcps.dData.LeaseTime >> 24);
+                CreateOptionElement(DHCPOptionEnum.IPAddressLeaseTime, optionData, ref ddHcps.dStruct.D_options);
+                CreateOptionElement(DHCPOptionEnum.RenewalTimeValue_T1, optionData, ref ddHcps.dStruct.D_options);
+                CreateOptionElement(DHCPOptionEnum.RebindingTimeValue_T2, optionData, ref ddHcps.dStruct.D_options);
+
+                //Add a "End" element to the options, we are done adding options
+                Array.Resize(ref ddHcps.dStruct.D_options, ddHcps.dStruct.D_options.Length + 1);
+                Array.Copy(new byte[] { 0xff }, 0,
+                    ddHcps.dStruct.D_options, ddHcps.dStruct.D_options.Length - 1, 1);
+
+                return;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogInformation(ex.Message);
+            }
+            finally
+            {
+                optParamReqList = null;
+                tData = null;
+                optionData = null;
+            }
+    }
+        private void CreateOptionElement(DHCPOptionEnum Code, byte[] DataToAdd, ref byte[] AddtoMe)
+        {
+            try
+            {
+                byte[] DatToAddTmp = new byte[DataToAdd.Length + 2];
+                DatToAddTmp[0] = (byte)Code;
+                DatToAddTmp[1] = (byte)(DataToAdd.Length);
+                Array.Copy(DataToAdd, 0, DatToAddTmp, 2, DataToAdd.Length);
+                if (AddtoMe == null)
+                    Array.Resize(ref AddtoMe, DatToAddTmp.Length);
+                else
+                    Array.Resize(ref AddtoMe, AddtoMe.Length + DatToAddTmp.Length);
+                Array.Copy(DatToAddTmp, 0, AddtoMe, AddtoMe.Length - DatToAddTmp.Length, DatToAddTmp.Length);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogInformation(ex.Message);
+            }
+        }
+        private byte[] BuildDataStructure(DhcpModel.DhcpStruct ddHcpS)
+        {
+            byte[] bytTmp;
+            try
+            {
+                bytTmp = new byte[0];
+                AddOptionElement(new byte[] { ddHcpS.D_op }, ref bytTmp);
+                AddOptionElement(new byte[] { ddHcpS.D_htype }, ref bytTmp);
+                AddOptionElement(new byte[] { ddHcpS.D_hlen }, ref bytTmp);
+                AddOptionElement(new byte[] { ddHcpS.D_hops }, ref bytTmp);
+                AddOptionElement(ddHcpS.D_xid, ref bytTmp);
+                AddOptionElement(ddHcpS.D_secs, ref bytTmp);
+                AddOptionElement(ddHcpS.D_flags, ref bytTmp);
+                AddOptionElement(ddHcpS.D_ciaddr, ref bytTmp);
+                AddOptionElement(ddHcpS.D_yiaddr, ref bytTmp);
+                AddOptionElement(ddHcpS.D_siaddr, ref bytTmp);
+                AddOptionElement(ddHcpS.D_giaddr, ref bytTmp);
+                AddOptionElement(ddHcpS.D_chaddr, ref bytTmp);
+                AddOptionElement(ddHcpS.D_sname, ref bytTmp);
+                AddOptionElement(ddHcpS.D_file, ref bytTmp);
+                AddOptionElement(ddHcpS.M_Cookie, ref bytTmp);
+                AddOptionElement(ddHcpS.D_options, ref bytTmp);
+                return bytTmp;
+            }
+            catch (Exception ex)
+            {
+                _logger.LogInformation(ex.Message);
+                return null;
+            }
+            finally
+            {
+                bytTmp = null;
+            }
+        }
+        private void AddOptionElement(byte[] FromValue, ref byte[] TargetArray)
+        {
+            try
+            {
+                if (TargetArray != null)
+                    Array.Resize(ref TargetArray, TargetArray.Length + FromValue.Length);
+                else
+                    Array.Resize(ref TargetArray, FromValue.Length);
+                Array.Copy(FromValue, 0, TargetArray, TargetArray.Length - FromValue.Length, FromValue.Length);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogInformation(ex.Message);
+            }
+        }
+
+    }
+    internal class NADhcp : NetworkAddress, IDisposable
+    {
+        public UDPService UDP { get; set; }
+        public IDhcpPool DhcpPool { get; set; }
+        public void Dispose()
+        {
+            UDP?.Dispose();
+        }
+        public List<KnownDevice> KnownList { get; } = new List<KnownDevice>();
+
+    }
+    internal class KnownDevice
+    {
+        public string MacId { get; set; }
+        public IPAddress Address { get; set; }
+    }
+
+}

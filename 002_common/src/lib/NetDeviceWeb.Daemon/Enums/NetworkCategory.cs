@@ -1,0 +1,10 @@
+namespace ecl4.connect.Enums
+{
+    public enum NetworkCategory
+    {
+        Unknown = -1,
+        Public,
+        Private,
+        DomainAuthenticated,
+    }
+}
