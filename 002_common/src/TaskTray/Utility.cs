@@ -50,6 +50,7 @@ namespace ecl4.connect
             _controller.AssignedIP += AssignedIP;
 
             _controller.StartNetworkDiscovery(1000);
+            _logger.LogInformation("Network discovery started");
 
         }
 
@@ -285,6 +286,7 @@ namespace ecl4.connect
         {
             if (disposing && (components != null))
             {
+                niTray.Dispose(); // Mono's NotifyIcon(IContainer) does not join the container
                 components.Dispose();
             }
             base.Dispose(disposing);

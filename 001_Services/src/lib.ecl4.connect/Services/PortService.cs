@@ -47,7 +47,7 @@ namespace lib.ecl4.connect.Services
                 return PortMin;
             }
 
-            for (var n = 1; n < ip.Count - 1; n++)
+            for (var n = 1; n < ip.Count; n++)
             {
                 if (ip[n] - ip[n - 1] > 1)
                     return ip[n - 1] + 1;

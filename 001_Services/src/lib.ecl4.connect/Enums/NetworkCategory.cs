@@ -1,4 +1,4 @@
-namespace ecl4.connect.Enums
+namespace lib.ecl4.connect.Enums
 {
     public enum NetworkCategory
     {

@@ -1,0 +1,6 @@
+using lib.ecl4.connect.Models;
+
+namespace lib.ecl4.connect.Delegates
+{
+    public delegate void AssignedEventHandler(NetworkAddress na, string ip, string macId);
+}

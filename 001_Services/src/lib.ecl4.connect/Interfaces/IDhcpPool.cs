@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace lib.ecl4.connect.Interfaces
+{
+    public interface IDhcpPool
+    {
+        IPAddress GetNextIP();
+    }
+}

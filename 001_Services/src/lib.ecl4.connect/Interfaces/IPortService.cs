@@ -1,0 +1,7 @@
+namespace lib.ecl4.connect.Interfaces
+{
+    public interface IPortService
+    {
+        int GetUdpPort();
+    }
+}
