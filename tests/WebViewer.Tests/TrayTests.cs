@@ -1,7 +1,10 @@
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Windows.Forms;
 using ecl4.connect;
 using lib.ecl4.connect.Models;
@@ -67,6 +70,26 @@ namespace WebViewer.Tests
             Assert.True(_log.Has("Adapter is RNDIS"));
             Assert.True(_log.Has("Try set ip 192.168.111.1 for usb0"));
             Assert.True(_log.Has("Adapter sets"));
+        }
+
+        [Fact]
+        public void SearchInNetworkProbesEachAddressThatComesUp()
+        {
+            var upIPAdress = typeof(frMain).GetMethod("UpIPAdress", BindingFlags.NonPublic | BindingFlags.Instance);
+            var na = new NetworkAddress { Address = IPAddress.Loopback, Mask = IPAddress.Parse("255.0.0.0"), InterfaceId = "lo", IsUp = true };
+            using (var device = new UdpClient(new IPEndPoint(IPAddress.Any, 12345)))
+            {
+                IPEndPoint from = null;
+                device.Client.ReceiveTimeout = 2500;
+
+                upIPAdress.Invoke(_form, new object[] { na });
+                Assert.True(_log.Has("IP up 127.0.0.1: lo"));
+                Assert.Throws<SocketException>(() => device.Receive(ref from));
+
+                Member<ToolStripMenuItem>("smiNetDiscovery").PerformClick();
+                upIPAdress.Invoke(_form, new object[] { na });
+                Assert.Equal("0123456789ab", Encoding.ASCII.GetString(device.Receive(ref from)));
+            }
         }
     }
 }
