@@ -40,8 +40,8 @@ namespace WebViewer.Tests
             _controller.StartDhcp(na, new DhcpPool(IPAddress.Parse("127.0.0.2"), stop));
         }
 
-        /// <summary>Sends one message for hardware address 0A:00:00:00:00:mac; returns the reply's yiaddr, or null without reply.</summary>
-        string Ask(byte type, byte mac, byte replyType, int lease)
+        /// <summary>Sends one message for hardware address 0A:00:00:00:00:mac, with or without a parameter request list; returns the reply's yiaddr, or null without reply.</summary>
+        string Ask(byte type, byte mac, byte replyType, int lease, bool requestList = true)
         {
             var xid = ++_xid;
             var m = new byte[240];
@@ -49,7 +49,7 @@ namespace WebViewer.Tests
             BitConverter.GetBytes(xid).CopyTo(m, 4);
             m[28] = 0x0A; m[33] = mac;
             new byte[] { 99, 130, 83, 99 }.CopyTo(m, 236);
-            m = m.Concat(new byte[] { 53, 1, type, 55, 3, 1, 3, 6, 255 }).ToArray();
+            m = m.Concat(new byte[] { 53, 1, type }).Concat(requestList ? new byte[] { 55, 4, 1, 3, 6, 7 } : new byte[0]).Concat(new byte[] { 255 }).ToArray();
             _client.Send(m, m.Length, _server);
 
             byte[] r;
@@ -70,7 +70,11 @@ namespace WebViewer.Tests
             Assert.Equal(xid, BitConverter.ToUInt32(r, 4));
             Assert.Equal(new[] { replyType }, o[53]);
             Assert.Equal(new byte[] { 127, 0, 0, 1 }, o[54]);
-            Assert.Equal(new byte[] { 255, 0, 0, 0 }, o[1]);
+            if (requestList)
+            {
+                Assert.Equal(new byte[] { 255, 0, 0, 0 }, o[1]);
+                Assert.Equal(new byte[] { 0, 0, 0, 0 }, o[7]);
+            }
             Assert.Equal(lease, (o[51][0] << 24) | (o[51][1] << 16) | (o[51][2] << 8) | o[51][3]);
             return new IPAddress(r.Skip(16).Take(4).ToArray()).ToString();
         }
@@ -84,9 +88,10 @@ namespace WebViewer.Tests
             Assert.Equal("127.0.0.2", Ask(3, 1, 5, 2000));
             Assert.Equal("127.0.0.3", Ask(1, 2, 2, 5));
             Assert.Equal("127.0.0.2", Ask(3, 1, 5, 2000));
+            Assert.Equal("127.0.0.2", Ask(3, 1, 5, 2000, false));
 
-            LogCapture.WaitFor(() => _assigned.Count == 2);
-            Assert.Equal(new[] { "127.0.0.1 127.0.0.2 0A0000000001", "127.0.0.1 127.0.0.2 0A0000000001" }, _assigned);
+            LogCapture.WaitFor(() => _assigned.Count == 3);
+            Assert.Equal(Enumerable.Repeat("127.0.0.1 127.0.0.2 0A0000000001", 3), _assigned);
         }
 
         [Fact]

@@ -31,6 +31,7 @@ namespace WebViewer.Tests
             var down = new ConcurrentQueue<string>();
             var answer = true;
             var running = true;
+            IPEndPoint prober = null;
             _controller.UpDevice += (na, ip, type) =>
             {
                 up.Enqueue(na.Address + " " + ip + " " + type);
@@ -49,10 +50,9 @@ namespace WebViewer.Tests
                     {
                         try
                         {
-                            IPEndPoint from = null;
-                            probes.Enqueue(Encoding.ASCII.GetString(device.Receive(ref from)));
+                            probes.Enqueue(Encoding.ASCII.GetString(device.Receive(ref prober)));
                             if (answer)
-                                device.Send(Encoding.ASCII.GetBytes("ECL4"), 4, from);
+                                device.Send(Encoding.ASCII.GetBytes("ECL4"), 4, prober);
                         }
                         catch (SocketException) { }
                     }
@@ -76,6 +76,10 @@ namespace WebViewer.Tests
                 while (probes.TryDequeue(out _)) { }
                 Thread.Sleep(2100);
                 Assert.Empty(probes);
+                // The stopped discovery's socket is closed: a late answer raises nothing.
+                device.Send(Encoding.ASCII.GetBytes("ECL4"), 4, prober);
+                Thread.Sleep(500);
+                Assert.Equal(2, up.Count);
 
                 running = false;
                 listen.Join();
@@ -83,8 +87,27 @@ namespace WebViewer.Tests
         }
 
         [Fact]
+        public void DeviceGoesDownWithoutAnUpDeviceHandler()
+        {
+            var down = new ConcurrentQueue<string>();
+            _controller.DownDevice += (na, ip, type) => down.Enqueue(ip + " " + type);
+            using (var device = new UdpClient(new IPEndPoint(IPAddress.Any, 12345)))
+            {
+                IPEndPoint from = null;
+                device.Client.ReceiveTimeout = 2500;
+                _controller.StartEcl4Discovery(_na);
+                device.Receive(ref from);
+                device.Send(Encoding.ASCII.GetBytes("ECL4"), 4, from);
+                LogCapture.WaitFor(() => down.Count > 0);
+                Assert.Equal(new[] { "127.0.0.1 ECL4" }, down);
+            }
+        }
+
+        [Fact]
         public void IsNormUIWaitsForThePageAndChecksItsTitle()
         {
+            // Nothing listens on 127.0.0.2:80: the wait ends after its attempts.
+            var unreachable = Task.Run(() => _controller.IsNormUI(IPAddress.Parse("127.0.0.2")));
             var dorrevia = Task.Run(() => _controller.IsNormUI(IPAddress.Loopback));
             Thread.Sleep(1500);
             var http = new TcpListener(IPAddress.Loopback, 80);
@@ -97,6 +120,11 @@ namespace WebViewer.Tests
                 var other = Task.Run(() => _controller.IsNormUI(IPAddress.Loopback));
                 Serve(http, "<html><head><title>Router</title></head><body></body></html>");
                 Assert.False(!other.Wait(10000) || other.Result);
+
+                var failing = Task.Run(() => _controller.IsNormUI(IPAddress.Loopback));
+                Serve(http, "<html><head><title>Dorrevia</title></head><body></body></html>", "500 Internal Server Error");
+                Assert.False(!failing.Wait(10000) || failing.Result);
+                Assert.False(!unreachable.Wait(40000) || unreachable.Result);
             }
             finally
             {
@@ -104,7 +132,7 @@ namespace WebViewer.Tests
             }
         }
 
-        static void Serve(TcpListener http, string page)
+        static void Serve(TcpListener http, string page, string status = "200 OK")
         {
             var accept = http.AcceptTcpClientAsync();
             Assert.True(accept.Wait(10000));
@@ -113,7 +141,7 @@ namespace WebViewer.Tests
             {
                 stream.Read(new byte[4096], 0, 4096);
                 var body = Encoding.ASCII.GetBytes(page);
-                var head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: text/html\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                var head = Encoding.ASCII.GetBytes("HTTP/1.1 " + status + "\r\nContent-Type: text/html\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
                 stream.Write(head, 0, head.Length);
                 stream.Write(body, 0, body.Length);
             }

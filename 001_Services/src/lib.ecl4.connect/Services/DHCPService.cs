@@ -34,6 +34,11 @@ namespace lib.ecl4.connect.Services
         }
         public void Dispose()
         {
+            if (_ncs != null)
+            {
+                _ncs.UpIPAdress -= Update;
+                _ncs.DownIPAdress -= Update;
+            }
             if (_obcervers != null)
                 foreach (var o in _obcervers)
                     o.Dispose();
@@ -65,14 +70,15 @@ namespace lib.ecl4.connect.Services
         }
         public DHCPService RemoveObserver(NetworkAddress na)
         {
+            _obcervers.Where(n => n.Address == na.Address).ToList().ForEach(n => n.Dispose());
             _obcervers.RemoveAll(n => n.Address == na.Address);
             return this;
         }
         public DHCPService SetNetControlService(INetControl nc)
         {
             _ncs = nc;
-            nc.UpIPAdress += (na) => Update(na);
-            nc.DownIPAdress += (na) => Update(na);
+            nc.UpIPAdress += Update;
+            nc.DownIPAdress += Update;
             return this;
         }
         public void Update(NetworkAddress na)
@@ -263,7 +269,7 @@ namespace lib.ecl4.connect.Services
                 byte[] localIP = IPAddress.Parse(ddHcps.dData.MyIP).GetAddressBytes();
                 CreateOptionElement(DHCPOptionEnum.ServerIdentifier, localIP, ref ddHcps.dStruct.D_options);
                 //check the other option requested
-                foreach (byte option in optParamReqList)
+                foreach (byte option in optParamReqList ?? new byte[0])
                 {
 
                     tData = null;
@@ -290,7 +296,7 @@ namespace lib.ecl4.connect.Services
                             break;
 
                         case DHCPOptionEnum.LogServer:
-                            tData = System.Text.Encoding.ASCII.GetBytes(ddHcps.dData.LogServerIP);
+                            tData = IPAddress.Parse(ddHcps.dData.LogServerIP).GetAddressBytes();
                             break;
                         case DHCPOptionEnum.NetBIOSoverTCPIPNameServer:
                             break;

@@ -52,6 +52,11 @@ namespace lib.ecl4.connect.Services
 
         public void Dispose()
         {
+            if (ncs != null)
+            {
+                ncs.UpIPAdress -= Update;
+                ncs.DownIPAdress -= Update;
+            }
             foreach (var d in _obcervers)
             {
                 d.Dispose();
@@ -76,6 +81,7 @@ namespace lib.ecl4.connect.Services
 
         public ECL4DiscoveryService RemoveObserver(NetworkAddress na)
         {
+            _obcervers.Where(n => n.Address == na.Address).ToList().ForEach(n => n.Dispose());
             _obcervers.RemoveAll(n=>n.Address == na.Address);
             return this; 
         }
@@ -83,8 +89,8 @@ namespace lib.ecl4.connect.Services
         public ECL4DiscoveryService SetNetControlService(INetControl nc)
         {
             ncs = nc;
-            nc.UpIPAdress += na => Update(na);
-            nc.DownIPAdress += na => Update(na);
+            nc.UpIPAdress += Update;
+            nc.DownIPAdress += Update;
             return this;
         }
 

@@ -13,6 +13,7 @@ namespace lib.ecl4.connect.Services
 {
     internal class Ecl4Controller : IEcl4Controller, IDisposable, IInitilize<Ecl4Controller>
     {
+        private const int UI_ATTEMPTS = 30; // about 30 s while the device refuses connections
         private ILogger _logger;
         private INetControl _ncs; //Network Control Service,
         private DHCPService _dhcp;
@@ -44,13 +45,13 @@ namespace lib.ecl4.connect.Services
             _dhcp = dhcpf.GetDHCPService(_ncs);
             _ecl4dis = dhcpf.GetECL4Service(_ncs);
 
-            _ncs.UpAdapter += (na) => UpAdapter(na);
-            _ncs.DownAdapter += (na) => DownAdapter(na);
-            _ncs.UpIPAdress += nip => UpIPAdress(nip);
-            _ncs.DownIPAdress += nip => DownIPAdress(nip);
-            _dhcp.Assigned += (na,ip,MacId)=>AssignedIP(na,ip,MacId);
-            _ecl4dis.UpDevice += (na, ip, type) => UpDevice(na, ip, type);
-            _ecl4dis.DownDevice += (na, ip, type) => DownDevice(na, ip, type);
+            _ncs.UpAdapter += (na) => UpAdapter?.Invoke(na);
+            _ncs.DownAdapter += (na) => DownAdapter?.Invoke(na);
+            _ncs.UpIPAdress += nip => UpIPAdress?.Invoke(nip);
+            _ncs.DownIPAdress += nip => DownIPAdress?.Invoke(nip);
+            _dhcp.Assigned += (na,ip,MacId)=>AssignedIP?.Invoke(na,ip,MacId);
+            _ecl4dis.UpDevice += (na, ip, type) => UpDevice?.Invoke(na, ip, type);
+            _ecl4dis.DownDevice += (na, ip, type) => DownDevice?.Invoke(na, ip, type);
             return this;
         }
         public void StartNetworkDiscovery(int interval) {
@@ -76,7 +77,7 @@ namespace lib.ecl4.connect.Services
         public bool IsNormUI(IPAddress ip){
             bool cRunning = true;
             int attempts = 0;
-            while (cRunning)
+            while (cRunning && attempts < UI_ATTEMPTS)
             {
                 try
                 {
@@ -93,6 +94,11 @@ namespace lib.ecl4.connect.Services
                         using (var sr = new System.IO.StreamReader(response.GetResponseStream()))
                             return sr.ReadToEnd().Contains("<title>Dorrevia</title>");   
                     }
+                }
+                catch (WebException ex) when (ex.Status == WebExceptionStatus.ProtocolError)
+                {
+                    ex.Response.Close();
+                    return false;
                 }
                 catch
                 {
