@@ -54,7 +54,7 @@ namespace lib.ecl4.connect.Services
         {
             get
             {
-                return _Stop ?? (IPAddress)(_Stop = (_stopval-1).uint2ip());
+                return _Stop ?? (_Stop = (_stopval-1).uint2ip());
             }
         }
         IPAddress _Stop;

@@ -18,7 +18,7 @@ namespace lib.ecl4.connect.Services
 {
     public class ECL4DiscoveryService : IDisposable, IInitilize<ECL4DiscoveryService>, INetObserver<ECL4DiscoveryService, IPortService>
     {
-        public static readonly IPAddress SEND_BR = IPAddress.Parse("255.255.255.255");
+        public static readonly IPAddress SEND_BR = IPAddress.Broadcast;
         private const int SEND_PORT = 12345;
         private ILogger _logger;
         private IPortService _portService;
@@ -157,14 +157,13 @@ namespace lib.ecl4.connect.Services
 
         private Ecl4Info CreateController(NAEcl4Disc na, IPAddress ip, string type)
         {
-            var mcn = _timer.Interval * 2; 
             var controller = new Ecl4Info
             {
                 Adress = ip,
                 InterfaceId = na.InterfaceId,
                 AdapterAdress = na.Address,
                 Type = type,
-                MaxWaitConnection = mcn,
+                MaxWaitConnection = _timer.Interval * 2,
                 IsUp = false
             };
             na.KnownList.Add(controller);

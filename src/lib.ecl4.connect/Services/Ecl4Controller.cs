@@ -40,10 +40,10 @@ namespace lib.ecl4.connect.Services
         public Ecl4Controller Initilize(ILoggerFactory lf)
         {
             _logger = lf?.CreateLogger(GetType().FullName);
-            var dhcpf = ECL4Factory.Instance;
-            _ncs = dhcpf.GetNetControlService();
-            _dhcp = dhcpf.GetDHCPService(_ncs);
-            _ecl4dis = dhcpf.GetECL4Service(_ncs);
+            var factory = ECL4Factory.Instance;
+            _ncs = factory.GetNetControlService();
+            _dhcp = factory.GetDHCPService(_ncs);
+            _ecl4dis = factory.GetECL4Service(_ncs);
 
             _ncs.UpAdapter += (na) => UpAdapter?.Invoke(na);
             _ncs.DownAdapter += (na) => DownAdapter?.Invoke(na);
@@ -86,7 +86,6 @@ namespace lib.ecl4.connect.Services
                     request.Method = "GET";
                     using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     {
-                        var uri = response.ResponseUri;
                         cRunning = false;
                         if (response.StatusCode != HttpStatusCode.OK)
                             return false;

@@ -123,7 +123,7 @@ namespace lib.ecl4.connect.Services
 
         private NetworkAdapter[] NetworkDiscovery()
         {
-            var t = NetworkInterface.GetAllNetworkInterfaces()
+            return NetworkInterface.GetAllNetworkInterfaces()
 
                 .Where(a => a.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                 .Where(a => a.NetworkInterfaceType != NetworkInterfaceType.Tunnel)
@@ -140,7 +140,6 @@ namespace lib.ecl4.connect.Services
                     Addresses = IPAddressDiscovery(a.GetIPProperties().UnicastAddresses, a.Id),
                     NetworkCategory = NetworkCategory.Unknown
                 }).ToArray();
-            return t;
         }
 
         private System.Collections.Generic.IEnumerable<NetworkAddress> IPAddressDiscovery(
@@ -148,7 +147,7 @@ namespace lib.ecl4.connect.Services
         {
             if (unicastAddresses == null) return null;
 
-            var ip = unicastAddresses
+            return unicastAddresses
                 .Select(uni => new NetworkAddress
                 {
                     Address = uni.Address,
@@ -159,18 +158,17 @@ namespace lib.ecl4.connect.Services
                 .Where(w => w.Type == PrefixOrigin.Dhcp ||
                             w.Type == PrefixOrigin.Manual)
                 .ToList();
-            return ip;
         }
         private void UpdateIP(NetworkAddress[] nip)
         {
             var lud = DateTime.Now;
 
-            var t = nip
+            var newAddresses = nip
                 .Select(na=>new {na, ip = na.Address.ToString()})
                 .Where(o => !_networkIPAdresses.ContainsKey(o.ip));
-            if (t != null)
+            if (newAddresses != null)
             {
-                t.AsParallel()
+                newAddresses.AsParallel()
                     .ForAll(o =>
                     {
                         _networkIPAdresses.TryAdd(o.ip,

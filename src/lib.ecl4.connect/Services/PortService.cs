@@ -1,7 +1,6 @@
 #region using
 
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Net.NetworkInformation;
 using lib.ecl4.connect.Interfaces;
@@ -35,26 +34,26 @@ namespace lib.ecl4.connect.Services
 
         public int GetUdpPort()
         {
-            var ip = new List<int>(IPGlobalProperties.GetIPGlobalProperties()
+            var ports = IPGlobalProperties.GetIPGlobalProperties()
                 .GetActiveUdpListeners()
                 .Select(s => s.Port)
                 .Where(w => w >= PortMin && w < PortMax)
                 .OrderBy(o => o)
-                .ToList());
+                .ToList();
 
-            if (ip.Count == 0 || ip[0] != PortMin)
+            if (ports.Count == 0 || ports[0] != PortMin)
             {
                 return PortMin;
             }
 
-            for (var n = 1; n < ip.Count; n++)
+            for (var n = 1; n < ports.Count; n++)
             {
-                if (ip[n] - ip[n - 1] > 1)
-                    return ip[n - 1] + 1;
+                if (ports[n] - ports[n - 1] > 1)
+                    return ports[n - 1] + 1;
             }
 
-            if (PortMax - ip.Last() > 1)
-                return ip.Last() + 1;
+            if (PortMax - ports.Last() > 1)
+                return ports.Last() + 1;
             throw new Exception("no ports");
         }
     }
