@@ -14,7 +14,7 @@ namespace lib.ecl4.connect.Services
     internal class DHCPService : IInitilize<DHCPService>, INetObserver<DHCPService, IDhcpPool>, IDisposable
     {
         public static readonly string DHCP_NAME = "ECL4 control dhcp";
-        public static readonly IPAddress SEND_BR = IPAddress.Parse("255.255.255.255");
+        public static readonly IPAddress SEND_BR = IPAddress.Broadcast;
         private List<NADhcp> _obcervers;
         private INetControl _ncs = null;
         private ILogger _logger;
@@ -159,7 +159,7 @@ namespace lib.ecl4.connect.Services
             _logger.LogInformation("IP " + d_DHCP.dData.IPAddr + " Assigned to Mac: " + MacId);
             Assigned(na, reqIP, MacId);
         }
-        private byte[] GetOptionData(DHCPOptionEnum DHCPTyp, DhcpModel cdDHCPs)
+        private byte[] GetOptionData(DHCPOptionEnum DHCPTyp, DhcpModel d_DHCP)
         {
             int optionStart = 0;
             byte optionLen = 0;
@@ -167,16 +167,16 @@ namespace lib.ecl4.connect.Services
             try
             {
                 optionStart = (int)DHCPTyp;
-                for (int optCount = 0; optCount < cdDHCPs.dStruct.D_options.Length; optCount++)
+                for (int optCount = 0; optCount < d_DHCP.dStruct.D_options.Length; optCount++)
                 {
-                    if (cdDHCPs.dStruct.D_options[optCount] == optionStart)
+                    if (d_DHCP.dStruct.D_options[optCount] == optionStart)
                     {
-                        optionLen = cdDHCPs.dStruct.D_options[optCount + 1];
+                        optionLen = d_DHCP.dStruct.D_options[optCount + 1];
                         optData = new byte[optionLen];
-                        Array.Copy(cdDHCPs.dStruct.D_options, optCount + 2, optData, 0, optionLen);
+                        Array.Copy(d_DHCP.dStruct.D_options, optCount + 2, optData, 0, optionLen);
                         return optData;
                     }
-                    optionLen = cdDHCPs.dStruct.D_options[optCount + 1];
+                    optionLen = d_DHCP.dStruct.D_options[optCount + 1];
                     optCount += optionLen + 1;
                 }
             }
@@ -190,11 +190,11 @@ namespace lib.ecl4.connect.Services
             }
             return null;
         }
-        public DHCPMsgType GetMsgType(DhcpModel cdDHCPs)
+        public DHCPMsgType GetMsgType(DhcpModel d_DHCP)
         {
             try
             {
-                byte[] OP = GetOptionData(DHCPOptionEnum.DHCPMessageTYPE, cdDHCPs);
+                byte[] OP = GetOptionData(DHCPOptionEnum.DHCPMessageTYPE, d_DHCP);
                 if (OP != null)
                     return (DHCPMsgType)OP[0];
             }
@@ -210,15 +210,15 @@ namespace lib.ecl4.connect.Services
             try
             {
                 DhcpModel d_DHCP = new DhcpModel().Read(DData);
-                DHCPMsgType MsgTYPE = GetMsgType(d_DHCP);
+                DHCPMsgType msgType = GetMsgType(d_DHCP);
                 string MacId = d_DHCP.dStruct.D_chaddr.ByteToString(d_DHCP.dStruct.D_hlen);
 
-                switch (MsgTYPE)
+                switch (msgType)
                 {
-                    case lib.ecl4.connect.Enums.DHCPMsgType.DHCPDISCOVER:
+                    case DHCPMsgType.DHCPDISCOVER:
                         Announced(na, d_DHCP, MacId);
                         break;
-                    case lib.ecl4.connect.Enums.DHCPMsgType.DHCPREQUEST:
+                    case DHCPMsgType.DHCPREQUEST:
                         Request(na, d_DHCP, MacId);
                         break;
                 }
@@ -228,7 +228,7 @@ namespace lib.ecl4.connect.Services
                 _logger.LogInformation(ex.Message);
             }
         }
-        public void SendDHCPMessage(NetworkAddress na, DHCPMsgType msgType, DhcpModel ddHcpS)
+        public void SendDHCPMessage(NetworkAddress na, DHCPMsgType msgType, DhcpModel d_DHCP)
         {
             var nadhcp = na as NADhcp;
             var udp = nadhcp != null ? nadhcp.UDP :
@@ -239,13 +239,11 @@ namespace lib.ecl4.connect.Services
             if (udp == null) return;
             try
             {
-                ddHcpS.dStruct.D_op = 0x02;
+                d_DHCP.dStruct.D_op = 0x02;
                 //Send to broadcast
-                byte[] OptPSubnetMask = IPAddress.Parse(ddHcpS.dData.SubMask).GetAddressBytes();
-                ddHcpS.dStruct.D_yiaddr = IPAddress.Parse(ddHcpS.dData.IPAddr).GetAddressBytes();
-                byte[] OptName = System.Text.Encoding.ASCII.GetBytes(ddHcpS.dData.ServerName);
-                CreateOptionStruct(ref ddHcpS, msgType);
-                byte[] sendDataDHCP = BuildDataStructure(ddHcpS.dStruct);
+                d_DHCP.dStruct.D_yiaddr = IPAddress.Parse(d_DHCP.dData.IPAddr).GetAddressBytes();
+                CreateOptionStruct(ref d_DHCP, msgType);
+                byte[] sendDataDHCP = BuildDataStructure(d_DHCP.dStruct);
                 udp?.SendData(sendEP, sendDataDHCP);
             }
             catch (Exception ex)
@@ -253,21 +251,21 @@ namespace lib.ecl4.connect.Services
                 _logger.LogInformation(ex.Message);
             }
         }
-        private void CreateOptionStruct(ref DhcpModel ddHcps, DHCPMsgType OptionReplyMsg)
+        private void CreateOptionStruct(ref DhcpModel d_DHCP, DHCPMsgType OptionReplyMsg)
         {
             byte[] optParamReqList;
             byte[] tData;
             byte[] optionData;
             try
             {
-                optParamReqList = GetOptionData(DHCPOptionEnum.ParameterRequestList, ddHcps);
-                ddHcps.dStruct.D_options = null;
+                optParamReqList = GetOptionData(DHCPOptionEnum.ParameterRequestList, d_DHCP);
+                d_DHCP.dStruct.D_options = null;
 
                 //Add the Option Elements from the Parameter Request List
                 //Options are added for the request
-                CreateOptionElement(DHCPOptionEnum.DHCPMessageTYPE, new byte[] { (byte)OptionReplyMsg }, ref ddHcps.dStruct.D_options);
-                byte[] localIP = IPAddress.Parse(ddHcps.dData.MyIP).GetAddressBytes();
-                CreateOptionElement(DHCPOptionEnum.ServerIdentifier, localIP, ref ddHcps.dStruct.D_options);
+                CreateOptionElement(DHCPOptionEnum.DHCPMessageTYPE, new byte[] { (byte)OptionReplyMsg }, ref d_DHCP.dStruct.D_options);
+                byte[] localIP = IPAddress.Parse(d_DHCP.dData.MyIP).GetAddressBytes();
+                CreateOptionElement(DHCPOptionEnum.ServerIdentifier, localIP, ref d_DHCP.dStruct.D_options);
                 //check the other option requested
                 foreach (byte option in optParamReqList ?? new byte[0])
                 {
@@ -276,50 +274,50 @@ namespace lib.ecl4.connect.Services
                     switch ((DHCPOptionEnum)option)
                     {
                         case DHCPOptionEnum.SubnetMask:
-                            tData = IPAddress.Parse(ddHcps.dData.SubMask).GetAddressBytes();
+                            tData = IPAddress.Parse(d_DHCP.dData.SubMask).GetAddressBytes();
                             break;
 
                         case DHCPOptionEnum.Router:
-                            tData = IPAddress.Parse(ddHcps.dData.RouterIP).GetAddressBytes();
+                            tData = IPAddress.Parse(d_DHCP.dData.RouterIP).GetAddressBytes();
                             break;
 
                         case DHCPOptionEnum.DomainNameServer:
-                            tData = IPAddress.Parse(ddHcps.dData.DomainIP).GetAddressBytes();
+                            tData = IPAddress.Parse(d_DHCP.dData.DomainIP).GetAddressBytes();
                             break;
 
                         case DHCPOptionEnum.DomainName:
-                            tData = System.Text.Encoding.ASCII.GetBytes(ddHcps.dData.ServerName);
+                            tData = System.Text.Encoding.ASCII.GetBytes(d_DHCP.dData.ServerName);
                             break;
 
                         case DHCPOptionEnum.ServerIdentifier:
-                            tData = IPAddress.Parse(ddHcps.dData.MyIP).GetAddressBytes();
+                            tData = IPAddress.Parse(d_DHCP.dData.MyIP).GetAddressBytes();
                             break;
 
                         case DHCPOptionEnum.LogServer:
-                            tData = IPAddress.Parse(ddHcps.dData.LogServerIP).GetAddressBytes();
+                            tData = IPAddress.Parse(d_DHCP.dData.LogServerIP).GetAddressBytes();
                             break;
                         case DHCPOptionEnum.NetBIOSoverTCPIPNameServer:
                             break;
                     }
 
                     if (tData != null)
-                        CreateOptionElement((DHCPOptionEnum)option, tData, ref ddHcps.dStruct.D_options);
+                        CreateOptionElement((DHCPOptionEnum)option, tData, ref d_DHCP.dStruct.D_options);
                 }
 
                 //Options for the Lease Server configuration
                 optionData = new byte[4];
-                optionData[3] = (byte)(ddHcps.dData.LeaseTime);
-                optionData[2] = (byte)(ddHcps.dData.LeaseTime >> 8);
-                optionData[1] = (byte)(ddHcps.dData.LeaseTime >> 16);
-                optionData[0] = (byte)(ddHcps.dData.LeaseTime >> 24);
-                CreateOptionElement(DHCPOptionEnum.IPAddressLeaseTime, optionData, ref ddHcps.dStruct.D_options);
-                CreateOptionElement(DHCPOptionEnum.RenewalTimeValue_T1, optionData, ref ddHcps.dStruct.D_options);
-                CreateOptionElement(DHCPOptionEnum.RebindingTimeValue_T2, optionData, ref ddHcps.dStruct.D_options);
+                optionData[3] = (byte)(d_DHCP.dData.LeaseTime);
+                optionData[2] = (byte)(d_DHCP.dData.LeaseTime >> 8);
+                optionData[1] = (byte)(d_DHCP.dData.LeaseTime >> 16);
+                optionData[0] = (byte)(d_DHCP.dData.LeaseTime >> 24);
+                CreateOptionElement(DHCPOptionEnum.IPAddressLeaseTime, optionData, ref d_DHCP.dStruct.D_options);
+                CreateOptionElement(DHCPOptionEnum.RenewalTimeValue_T1, optionData, ref d_DHCP.dStruct.D_options);
+                CreateOptionElement(DHCPOptionEnum.RebindingTimeValue_T2, optionData, ref d_DHCP.dStruct.D_options);
 
                 //Add a "End" element to the options, we are done adding options
-                Array.Resize(ref ddHcps.dStruct.D_options, ddHcps.dStruct.D_options.Length + 1);
+                Array.Resize(ref d_DHCP.dStruct.D_options, d_DHCP.dStruct.D_options.Length + 1);
                 Array.Copy(new byte[] { 0xff }, 0,
-                    ddHcps.dStruct.D_options, ddHcps.dStruct.D_options.Length - 1, 1);
+                    d_DHCP.dStruct.D_options, d_DHCP.dStruct.D_options.Length - 1, 1);
 
                 return;
             }
@@ -353,28 +351,28 @@ namespace lib.ecl4.connect.Services
                 _logger.LogInformation(ex.Message);
             }
         }
-        private byte[] BuildDataStructure(DhcpModel.DhcpStruct ddHcpS)
+        private byte[] BuildDataStructure(DhcpModel.DhcpStruct dStruct)
         {
             byte[] bytTmp;
             try
             {
                 bytTmp = new byte[0];
-                AddOptionElement(new byte[] { ddHcpS.D_op }, ref bytTmp);
-                AddOptionElement(new byte[] { ddHcpS.D_htype }, ref bytTmp);
-                AddOptionElement(new byte[] { ddHcpS.D_hlen }, ref bytTmp);
-                AddOptionElement(new byte[] { ddHcpS.D_hops }, ref bytTmp);
-                AddOptionElement(ddHcpS.D_xid, ref bytTmp);
-                AddOptionElement(ddHcpS.D_secs, ref bytTmp);
-                AddOptionElement(ddHcpS.D_flags, ref bytTmp);
-                AddOptionElement(ddHcpS.D_ciaddr, ref bytTmp);
-                AddOptionElement(ddHcpS.D_yiaddr, ref bytTmp);
-                AddOptionElement(ddHcpS.D_siaddr, ref bytTmp);
-                AddOptionElement(ddHcpS.D_giaddr, ref bytTmp);
-                AddOptionElement(ddHcpS.D_chaddr, ref bytTmp);
-                AddOptionElement(ddHcpS.D_sname, ref bytTmp);
-                AddOptionElement(ddHcpS.D_file, ref bytTmp);
-                AddOptionElement(ddHcpS.M_Cookie, ref bytTmp);
-                AddOptionElement(ddHcpS.D_options, ref bytTmp);
+                AddOptionElement(new byte[] { dStruct.D_op }, ref bytTmp);
+                AddOptionElement(new byte[] { dStruct.D_htype }, ref bytTmp);
+                AddOptionElement(new byte[] { dStruct.D_hlen }, ref bytTmp);
+                AddOptionElement(new byte[] { dStruct.D_hops }, ref bytTmp);
+                AddOptionElement(dStruct.D_xid, ref bytTmp);
+                AddOptionElement(dStruct.D_secs, ref bytTmp);
+                AddOptionElement(dStruct.D_flags, ref bytTmp);
+                AddOptionElement(dStruct.D_ciaddr, ref bytTmp);
+                AddOptionElement(dStruct.D_yiaddr, ref bytTmp);
+                AddOptionElement(dStruct.D_siaddr, ref bytTmp);
+                AddOptionElement(dStruct.D_giaddr, ref bytTmp);
+                AddOptionElement(dStruct.D_chaddr, ref bytTmp);
+                AddOptionElement(dStruct.D_sname, ref bytTmp);
+                AddOptionElement(dStruct.D_file, ref bytTmp);
+                AddOptionElement(dStruct.M_Cookie, ref bytTmp);
+                AddOptionElement(dStruct.D_options, ref bytTmp);
                 return bytTmp;
             }
             catch (Exception ex)
