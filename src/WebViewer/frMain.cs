@@ -11,6 +11,7 @@ using System.Security.Cryptography;
 using Microsoft.Win32;
 using System.ComponentModel;
 using System.Windows.Forms;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace ecl4.connect
@@ -36,7 +37,7 @@ namespace ecl4.connect
 
         void InitBL()
         {
-            _factory = lib.ecl4.connect.Services.ECL4Factory.Instance.Set(Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<Microsoft.Extensions.Logging.ILoggerFactory>(_sp));
+            _factory = lib.ecl4.connect.Services.ECL4Factory.Instance.Set(_sp.GetService<ILoggerFactory>());
             _controller = _factory.GetEcl4Controller();
 
             _controller.UpAdapter += TryUpNetAdapter;
@@ -98,10 +99,10 @@ namespace ecl4.connect
             return true;
         }
 
-        private void Notify(string p)
+        private void Notify(string message)
         {
-            _logger.LogError(p);
-            niTray.ShowBalloonTip(15000, "Ошибка", p, ToolTipIcon.Error);
+            _logger.LogError(message);
+            niTray.ShowBalloonTip(15000, "Ошибка", message, ToolTipIcon.Error);
         }
 
         private void DownDevice(lib.ecl4.connect.Models.NetworkAddress na, System.Net.IPAddress lostIP, string type)
@@ -236,7 +237,7 @@ namespace ecl4.connect
         public frMain(Microsoft.Extensions.DependencyInjection.ServiceProvider sp)
         {
             this._sp = sp;
-            _logger = Microsoft.Extensions.Logging.LoggerFactoryExtensions.CreateLogger(Microsoft.Extensions.DependencyInjection.ServiceProviderServiceExtensions.GetService<Microsoft.Extensions.Logging.ILoggerFactory>(sp), this.GetType());
+            _logger = sp.GetService<ILoggerFactory>().CreateLogger(this.GetType());
             InitializeComponent();
             InitBL();
 
